@@ -1,0 +1,16 @@
+using DeepL.NativeMessagingHost.Logging;
+using System;
+using System.IO.Pipes;
+using System.Reactive.Disposables;
+
+#nullable enable
+namespace DeepL.NativeMessagingHost.App
+{
+    /// <summary>
+    /// Started once per pipe connection, before the connect.
+    /// </summary>
+    internal interface IAppMessageReceiver : IDisposable
+    {
+        public void Start();
+    }
+}

@@ -1,0 +1,17 @@
+using System.Collections.Concurrent;
+using System.Reactive.Disposables;
+using System;
+using System.IO.Pipes;
+using DeepL.NativeMessagingHost.Logging;
+
+namespace DeepL.NativeMessagingHost.App
+{
+    /// <summary>
+    /// Queues outgoing messages for one pipe connection; it is disposed when that connection ends.
+    /// </summary>
+    internal interface IAppMessageSender : IDisposable
+    {
+        public void Start();
+        public void QueueMessage(string message);
+    }
+}
