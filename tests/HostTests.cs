@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text;
 using Xunit;
 
 namespace DeepL.NativeMessagingHost.Tests;
@@ -21,6 +22,39 @@ public class HostTests
         Assert.Equal("""{"action":"a"}""", await fromHost.ReadLineAsync().WaitAsync(HostProcess.Timeout));
         Assert.Equal("""{"action":"a"}""", await fromHost.ReadLineAsync().WaitAsync(HostProcess.Timeout));
         Assert.Equal("""{"action":"b"}""", await fromHost.ReadLineAsync().WaitAsync(HostProcess.Timeout));
+    }
+
+    [Fact]
+    public async Task AppLinesReachTheExtensionAsWholeFrames()
+    {
+        using var app = HostProcess.ServeApp();
+        using HostProcess host = new();
+        await app.WaitForConnectionAsync().WaitAsync(HostProcess.Timeout);
+
+        app.Write(Encoding.UTF8.GetBytes("{\"a\":1}\n\n{\"b\":\"Größe\"}\r\n{\"c\":3}\n"));
+
+        Assert.Equal("""{"a":1}""", Encoding.UTF8.GetString(await host.ReadFrameAsync()));
+        Assert.Equal("""{"b":"Größe"}""", Encoding.UTF8.GetString(await host.ReadFrameAsync()));
+        Assert.Equal("""{"c":3}""", Encoding.UTF8.GetString(await host.ReadFrameAsync()));
+    }
+
+    [Fact]
+    public async Task HostReconnectsWhenTheAppServesThePipeAgain()
+    {
+        using HostProcess host = new();
+        using (var firstApp = HostProcess.ServeApp())
+        {
+            await firstApp.WaitForConnectionAsync().WaitAsync(HostProcess.Timeout);
+        }
+        using var app = HostProcess.ServeApp();
+        await app.WaitForConnectionAsync().WaitAsync(HostProcess.Timeout);
+        using StreamReader fromHost = new(app);
+        using StreamWriter toHost = new(app) { AutoFlush = true };
+
+        host.WriteFrame("""{"action":"again"}""");
+        Assert.Equal("""{"action":"again"}""", await fromHost.ReadLineAsync().WaitAsync(HostProcess.Timeout));
+        toHost.WriteLine("""{"reply":1}""");
+        Assert.Equal("""{"reply":1}""", Encoding.UTF8.GetString(await host.ReadFrameAsync()));
     }
 
     [Theory]

@@ -66,11 +66,12 @@ internal sealed class AppMessageReceiver : IAppMessageReceiver, IDisposable, ITr
                 cancellationToken.ThrowIfCancellationRequested();
                 logger.Info("[APP-READ] Wait for next app message");
                 string? message = await reader.ReadLineAsync(cancellationToken);
-                // Null means the app closed the pipe; reading then stops for good and is not
-                // restarted here.
+                // Null means the app closed the pipe; disposing it makes the pipe count as gone,
+                // so HostToAppCommunication goes round its loop and waits for the app again.
                 if(message == null)
                 {
                     logger.Info("[APP-READ] Got null-message. End of stream.");
+                    pipeClient.Dispose();
                     return;
                 }
                 if (string.IsNullOrEmpty(message))

@@ -169,23 +169,17 @@ namespace DeepL.NativeMessagingHost.App
         }
 
         /// <summary>
-        /// Returns normally when the remote end closes, on cancellation, or on an IO error, which
-        /// sends the caller round the loop to reconnect.
+        /// Returns normally once the pipe no longer counts as connected (the receiver disposes it
+        /// at the end of the stream), or on cancellation, which sends the caller round the loop.
         /// </summary>
         private static async Task WaitForDisconnectionAsync(NamedPipeClientStream pipeClient, CancellationToken cancellationToken)
         {
             try
             {
-                // Minimal read loop to detect remote close
-                byte[] buffer = new byte[1];
+                // Polls, so that only AppMessageReceiver reads the pipe and no app data is consumed.
                 while (pipeClient.IsConnected && !cancellationToken.IsCancellationRequested)
                 {
-                    int r = await pipeClient.ReadAsync(buffer, 0, 1, cancellationToken);
-                    // A zero-byte read means the server closed its end.
-                    if (r == 0)
-                    {
-                        break; // remote closed
-                    }
+                    await Task.Delay(TimeSpan.FromMilliseconds(100), cancellationToken);
                 }
             }
             catch (OperationCanceledException) { }
