@@ -68,6 +68,15 @@ internal sealed class HostProcess : IDisposable
         return new StreamReader(log).ReadToEnd();
     }
 
+    public async Task WaitForLogAsync(string text)
+    {
+        using CancellationTokenSource timeout = new(Timeout);
+        while (!ReadLog().Contains(text))
+        {
+            await Task.Delay(100, timeout.Token);
+        }
+    }
+
     public int WaitForExit()
     {
         Assert.True(Process.WaitForExit(Timeout), "The host did not end.");

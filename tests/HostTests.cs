@@ -57,17 +57,41 @@ public class HostTests
         Assert.Equal("""{"reply":1}""", Encoding.UTF8.GetString(await host.ReadFrameAsync()));
     }
 
+    [Fact]
+    public async Task ForceAppStartRunsTheAppThroughZeroInstallWithTheMessageFile()
+    {
+        string bin = Directory.CreateTempSubdirectory().FullName;
+        string record = Path.Combine(bin, "record");
+        File.WriteAllText(Path.Combine(bin, "0install"), $"#!/bin/sh\nprintf '%s\\n' \"$@\" >> {record}\n");
+        File.SetUnixFileMode(Path.Combine(bin, "0install"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        using HostProcess host = new(bin);
+        await host.WaitForLogAsync("[APP] Waiting for app connection");
+
+        host.WriteFrame("""{"meta":{"messageId":"1"},"action":"dropped"}""");
+        host.WriteFrame("""{"meta":{"messageId":"2","forceAppStart":true},"action":"start"}""");
+
+        using CancellationTokenSource timeout = new(HostProcess.Timeout);
+        while (!File.Exists(record) || File.ReadAllLines(record).Length < 3)
+        {
+            await Task.Delay(100, timeout.Token);
+        }
+        string[] arguments = File.ReadAllLines(record);
+        Assert.Equal(["run", "https://appdownload.example/windows/0install/app.xml"], arguments[..2]);
+        Assert.StartsWith("--message=", arguments[2]);
+        Assert.Equal("""{"meta":{"messageId":"2","forceAppStart":true},"action":"start"}""",
+            File.ReadAllText(Path.Combine(Path.GetTempPath(), arguments[2]["--message=".Length..])));
+        Assert.Equal(3, arguments.Length);
+        Assert.Contains("App message discarded", host.ReadLog());
+    }
+
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
     public async Task ClosingStdinOrCtrlCEndsTheHostCleanly(bool ctrlC)
     {
         using HostProcess host = new();
-        // Ctrl+C is handled once the host has begun.
-        while (!host.ReadLog().Contains("=== Begin"))
-        {
-            await Task.Delay(100);
-        }
+        // Ctrl+C is handled once the host has started both sides.
+        await host.WaitForLogAsync("[APP] Waiting for app connection");
 
         if (ctrlC)
         {
