@@ -183,7 +183,6 @@ namespace DeepL.NativeMessagingHost.App
                 }
             }
             catch (OperationCanceledException) { }
-            catch (IOException) { }
         }
 
         public void Dispose()

@@ -7,7 +7,7 @@ using System.Text.Json.Nodes;
 
 // Started with --message=<file name>: the file in the temp folder holds a message to answer.
 string? pending = args.Where(arg => arg.StartsWith("--message=")).Select(arg =>
-    File.ReadAllText(Path.Combine(Path.GetTempPath(), arg["--message=".Length..].Trim('"')))).FirstOrDefault();
+    File.ReadAllText(Path.Combine(Path.GetTempPath(), arg["--message=".Length..]))).FirstOrDefault();
 
 while (true)
 {
