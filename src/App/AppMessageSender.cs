@@ -118,11 +118,18 @@ internal sealed class AppMessageSender : IAppMessageSender, IDisposable, ITransi
 
     public void QueueMessage(string message)
     {
-        // Messages queued after Dispose are dropped without an error.
+        // Messages queued after Dispose are dropped without an error, also when Dispose comes
+        // between the check and the Add.
         if (!messagesToSend.IsAddingCompleted)
         {
             logger.Info("[APP-SEND] Queue app message of length {Length}", message.Length);
-            messagesToSend.Add(new(message), cancellationToken);
+            try
+            {
+                messagesToSend.Add(new(message), cancellationToken);
+            }
+            catch (InvalidOperationException)
+            {
+            }
         }
     }
 

@@ -58,8 +58,14 @@ internal sealed class AppController : IAppController, IContainerInstance
             {
                 return currentDeepLProcess;
             }
-            currentDeepLProcess = Process.GetProcessesByName("DeepL")
-                .FirstOrDefault(IsValidDeepLProcess);
+            currentDeepLProcess?.Dispose();
+            Process[] deepLProcesses = Process.GetProcessesByName("DeepL");
+            currentDeepLProcess = deepLProcesses.FirstOrDefault(IsValidDeepLProcess);
+            // Only the kept process stays undisposed, so no process handles pile up.
+            foreach (Process process in deepLProcesses.Where(process => process != currentDeepLProcess))
+            {
+                process.Dispose();
+            }
             if (currentDeepLProcess != null)
             {
                 Logger.Info("App process found");
