@@ -12,7 +12,7 @@ namespace DeepL.NativeMessagingHost.App;
 internal sealed class AppMessageReceiver : IAppMessageReceiver, IDisposable, ITransient
 {
     private readonly StreamReader reader;
-    private readonly Task readingtask;
+    private readonly Task readingTask;
     private readonly HostToAppCommunication hostToAppCommunication;
     private readonly NamedPipeClientStream pipeClient;
     private readonly ILogger logger;
@@ -33,12 +33,12 @@ internal sealed class AppMessageReceiver : IAppMessageReceiver, IDisposable, ITr
         // No byte order mark handling, and leaveOpen, so disposing the reader does not close the
         // shared pipe.
         reader = new(pipeClient, new UTF8Encoding(false), detectEncodingFromByteOrderMarks: false, bufferSize: 65536, leaveOpen: true);
-        readingtask = new(ReadAppMessagesAsync, cancellationToken);
+        readingTask = new(ReadAppMessagesAsync, cancellationToken);
     }
 
     public void Start()
     {
-        readingtask.Start();
+        readingTask.Start();
         logger.Info("[APP-READ] Start AppMessageReceiver task");
     }
 

@@ -74,16 +74,16 @@ internal sealed class BrExtMessageSender : IBrExtMessageSender, IDisposable, ICo
             byte[] outputBuffer = System.Text.Encoding.UTF8.GetBytes(cleanedMessage);
             // Each message is a 4-byte little-endian length followed by UTF-8 bytes. For example,
             // 300 bytes gives the prefix 2C 01 00 00.
-            Stream nativeMessagingpStdOut = Console.OpenStandardOutput();
+            Stream nativeMessagingStdOut = Console.OpenStandardOutput();
             // The length is the UTF-8 byte count, not the character count, since multi-byte
             // characters make them differ.
-            nativeMessagingpStdOut.WriteByte((byte)((outputBuffer.Length >> 0) & 0xFF));
-            nativeMessagingpStdOut.WriteByte((byte)((outputBuffer.Length >> 8) & 0xFF));
-            nativeMessagingpStdOut.WriteByte((byte)((outputBuffer.Length >> 16) & 0xFF));
-            nativeMessagingpStdOut.WriteByte((byte)((outputBuffer.Length >> 24) & 0xFF));
-            nativeMessagingpStdOut.Write(outputBuffer, 0, outputBuffer.Length);
+            nativeMessagingStdOut.WriteByte((byte)((outputBuffer.Length >> 0) & 0xFF));
+            nativeMessagingStdOut.WriteByte((byte)((outputBuffer.Length >> 8) & 0xFF));
+            nativeMessagingStdOut.WriteByte((byte)((outputBuffer.Length >> 16) & 0xFF));
+            nativeMessagingStdOut.WriteByte((byte)((outputBuffer.Length >> 24) & 0xFF));
+            nativeMessagingStdOut.Write(outputBuffer, 0, outputBuffer.Length);
             // Flushed at once so the browser receives each frame without waiting for more output.
-            nativeMessagingpStdOut.Flush();
+            nativeMessagingStdOut.Flush();
         }
         catch (Exception e)
         {
