@@ -80,8 +80,7 @@ internal sealed class BrExtMessageReceiver : IBrExtMessageReceiver, IDisposable,
             // that is skipped, but the body bytes are not consumed.
             byte[] buffer = new byte[messageLength];
             inputStream.ReadExactly(buffer);
-            string message = System.Text.Encoding.UTF8.GetString(buffer);
-            return message;
+            return System.Text.Encoding.UTF8.GetString(buffer);
         }
         catch(EndOfStreamException)
         {

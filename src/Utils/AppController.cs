@@ -33,7 +33,7 @@ internal sealed class AppController : IAppController, IContainerInstance
                 File.WriteAllText(tempMessageFilePath, message);
                 // Only the file name is passed, not the full temp path, so the app has to resolve
                 // it against the temp folder itself.
-                appStartInfo.Arguments += $" {"--message"}=\"{tempMessageFileName}\"";
+                appStartInfo.Arguments += $" --message=\"{tempMessageFileName}\"";
             }
             appStartInfo.UseShellExecute = true; // New window
             Logger.Info("Calling app with arguments: {Arguments}", appStartInfo.Arguments);
