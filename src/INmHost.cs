@@ -1,9 +1,3 @@
-using DeepL.NativeMessagingHost.Logging;
-using DeepL.NativeMessagingHost.Utils;
-using DeepL.NativeMessagingHost.App;
-using DeepL.NativeMessagingHost.BrExt;
-using DeepL.NativeMessagingHost.Common;
-
 #nullable enable
 namespace DeepL.NativeMessagingHost
 {

@@ -1,7 +1,4 @@
-using DeepL.NativeMessagingHost.Logging;
 using System;
-using System.IO.Pipes;
-using System.Reactive.Disposables;
 
 #nullable enable
 namespace DeepL.NativeMessagingHost.App

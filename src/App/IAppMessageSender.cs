@@ -1,8 +1,4 @@
-using System.Collections.Concurrent;
-using System.Reactive.Disposables;
 using System;
-using System.IO.Pipes;
-using DeepL.NativeMessagingHost.Logging;
 
 namespace DeepL.NativeMessagingHost.App
 {
